@@ -7,11 +7,11 @@ using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace EventStore.Client.PersistentSubscriptions {
 
-  /// <summary>Holder for reflection information generated from persistent_subscriptions.proto</summary>
+  /// <summary>Holder for reflection information generated from persistentsubscriptions.proto</summary>
   internal static class PersistentsubscriptionsReflection {
 
     #region Descriptor
-    /// <summary>File descriptor for persistent_subscriptions.proto</summary>
+    /// <summary>File descriptor for persistentsubscriptions.proto</summary>
     public static pbr::FileDescriptor Descriptor {
       // Reading this property is what triggers the static constructor, so the first caller pays
       // the cost of decoding and building the descriptor. After the constructor completes, the
